@@ -155,7 +155,7 @@ class ServiceProxy : IServerListenerCallback
 
 	public void DeleteStreamWithID(string streamID)
 	{
-		AsyncPerformServerBlock(service => service.Start());
+		AsyncPerformServerBlock(service => service.DeleteStreamWithID(streamID));
 	}
 
 	public void DeleteAllStreams()
@@ -334,8 +334,8 @@ class ServiceProxy : IServerListenerCallback
 
 				App.PostOnUISyncContext(delegate(Object value)
 				{
-					MessageBox.Show(Resources.WindowsStrings.The_ServeToMe_Service_could_not_be_started__You_may_need_to_restart_your_computer_or_reinstall_ServeToMe_, 
-                                    Resources.WindowsStrings.Service_not_working, 
+					MessageBox.Show(Resources.Window.The_ServeToMe_Service_could_not_be_started__You_may_need_to_restart_your_computer_or_reinstall_ServeToMe_, 
+                                    Resources.Window.Service_not_working, 
                                     MessageBoxButton.OK);
 					Application.Current.Shutdown();
 				});
@@ -401,7 +401,7 @@ class ServiceProxy : IServerListenerCallback
                 App.PostOnUISyncContext(delegate(Object value)
                 {
                     MessageBox.Show("A System.TypeLoadException exception has occurred. You may to remove security update KB976765 or updates KB976769 and KB979909 to fix the error as explained here: " + Environment.NewLine + Environment.NewLine + "http://support.microsoft.com/kb/2262911" + Environment.NewLine + Environment.NewLine + e.Message, 
-                                    Resources.WindowsStrings.The_server_could_not_be_accessed_, 
+                                    Resources.Window.The_server_could_not_be_accessed_, 
                                     MessageBoxButton.OK);
                     Application.Current.Shutdown();
                 });
@@ -451,8 +451,8 @@ class ServiceProxy : IServerListenerCallback
 					// it is read.
 					App.SendOnUISyncContext(delegate(Object value)
 					{
-						result = MessageBox.Show(Resources.WindowsStrings.The_required_ServeToMe_Service_is_not_running_or_not_responding__Would_you_like_to_restart_it_, 
-                                                 Resources.WindowsStrings.Service_not_working, 
+						result = MessageBox.Show(Resources.Window.The_required_ServeToMe_Service_is_not_running_or_not_responding__Would_you_like_to_restart_it_, 
+                                                 Resources.Window.Service_not_working, 
                                                  MessageBoxButton.OKCancel);
 					});
 
@@ -474,7 +474,7 @@ class ServiceProxy : IServerListenerCallback
 				// post in the finally below.
 				App.PostOnUISyncContext(delegate(Object value)
 				{
-					progressDialog = new ProgressWindow(Resources.WindowsStrings.Restarting_service___);
+					progressDialog = new ProgressWindow(Resources.Window.Restarting_service___);
 					progressDialog.ShowDialog();
 				});
 
@@ -578,8 +578,8 @@ class ServiceProxy : IServerListenerCallback
 				// shuts down.
 				App.PostOnUISyncContext(delegate(Object value)
 				{
-					MessageBox.Show(Resources.WindowsStrings.The_ServeToMe_Service_could_not_be_started__You_may_need_to_restart_your_computer_or_reinstall_ServeToMe_, 
-                                    Resources.WindowsStrings.Service_not_working, 
+					MessageBox.Show(Resources.Window.The_ServeToMe_Service_could_not_be_started__You_may_need_to_restart_your_computer_or_reinstall_ServeToMe_, 
+                                    Resources.Window.Service_not_working, 
                                     MessageBoxButton.OK);
 					Application.Current.Shutdown();
 				});

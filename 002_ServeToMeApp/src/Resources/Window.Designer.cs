@@ -170,6 +170,15 @@ namespace ServeToMe_App.Resources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Restarting service....
+        /// </summary>
+        public static string Restarting_service___ {
+            get {
+                return ResourceManager.GetString("Restarting_service___", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Server Error: {0}.
         /// </summary>
         public static string Server_Error___0_ {
@@ -224,6 +233,15 @@ namespace ServeToMe_App.Resources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Service not working.
+        /// </summary>
+        public static string Service_not_working {
+            get {
+                return ResourceManager.GetString("Service_not_working", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Starting.
         /// </summary>
         public static string Starting {
@@ -239,6 +257,33 @@ namespace ServeToMe_App.Resources {
             get {
                 return ResourceManager.GetString("The_external_accessibility_verification_servers_are_offline_or_not_responding__Exter" +
                         "nal_accessibility_cannot_be_verified_", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The required ServeToMe Service is not running or not responding. Would you like to restart it?.
+        /// </summary>
+        public static string The_required_ServeToMe_Service_is_not_running_or_not_responding__Would_you_like_to_restart_it_ {
+            get {
+                return ResourceManager.GetString("The_required_ServeToMe_Service_is_not_running_or_not_responding__Would_you_like_to_restart_it_", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The server could not be accessed..
+        /// </summary>
+        public static string The_server_could_not_be_accessed_ {
+            get {
+                return ResourceManager.GetString("The_server_could_not_be_accessed_", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The ServeToMe Service could not be started. You may need to restart your computer or reinstall ServeToMe..
+        /// </summary>
+        public static string The_ServeToMe_Service_could_not_be_started__You_may_need_to_restart_your_computer_or_reinstall_ServeToMe_ {
+            get {
+                return ResourceManager.GetString("The_ServeToMe_Service_could_not_be_started__You_may_need_to_restart_your_computer_or_reinstall_ServeToMe_", resourceCulture);
             }
         }
         
