@@ -113,6 +113,7 @@ namespace ServeToMe_Server
         {
             HttpListenerRequest request = context.Request;
             HttpListenerResponse response = context.Response;
+            string requestLine = request.RemoteEndPoint + " " + request.HttpMethod + " " + request.Url.AbsolutePath;
             try
             {
                 HttpStatusCode status = Respond(request, response);
@@ -121,12 +122,12 @@ namespace ServeToMe_Server
                     response.StatusCode = (int)status;
                 }
                 response.Close();
-                owner.Log(request.RemoteEndPoint + " " + request.HttpMethod + " " + request.Url.AbsolutePath + " " + (int)status);
+                owner.Log(requestLine + " " + (int)status);
             }
             catch (Exception e)
             {
                 response.Abort();
-                owner.Log(request.RemoteEndPoint + " " + request.HttpMethod + " " + request.Url.AbsolutePath + " failed: " + e.Message);
+                owner.Log(requestLine + " failed: " + e.Message);
             }
         }
 

@@ -152,7 +152,7 @@ namespace ServeToMe_Server
         /// </summary>
         public int VerifyCredentialsForUNCPath(string path)
         {
-            if (Directory.Exists(path) || File.Exists(path))
+            if (Reachable(path))
                 return 0;
 
             KeyValuePair<string, NetworkCredential> saved;
@@ -164,7 +164,12 @@ namespace ServeToMe_Server
                 return PathHandling.ERROR_BAD_NETPATH;
 
             int result = PathHandling.ConnectToUNCServer(saved.Key, saved.Value);
-            return result == 0 && !Directory.Exists(path) && !File.Exists(path) ? PathHandling.ERROR_BAD_NETPATH : result;
+            return result == 0 && !Reachable(path) ? PathHandling.ERROR_BAD_NETPATH : result;
+        }
+
+        static bool Reachable(string path)
+        {
+            return Directory.Exists(path) || File.Exists(path);
         }
 
         public void SetCredentialsForUNCPath(string serverUNCPath, string username, string password, string domain)
