@@ -111,11 +111,12 @@ namespace ServeToMe_Server
 
         void Serve(HttpListenerContext context)
         {
-            HttpListenerRequest request = context.Request;
-            HttpListenerResponse response = context.Response;
-            string requestLine = request.RemoteEndPoint + " " + request.HttpMethod + " " + request.Url.AbsolutePath;
+            string requestLine = "A request";
             try
             {
+                HttpListenerRequest request = context.Request;
+                HttpListenerResponse response = context.Response;
+                requestLine = request.RemoteEndPoint + " " + request.HttpMethod + " " + request.Url.AbsolutePath;
                 HttpStatusCode status = Respond(request, response);
                 if (status != HttpStatusCode.OK)
                 {
@@ -126,7 +127,7 @@ namespace ServeToMe_Server
             }
             catch (Exception e)
             {
-                response.Abort();
+                context.Response.Abort();
                 owner.Log(requestLine + " failed: " + e.Message);
             }
         }

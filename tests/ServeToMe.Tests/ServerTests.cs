@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.ServiceModel;
+using System.Text;
+using System.Threading;
 using JsonFx.Json;
 using ServeToMe_Server;
 using Xunit;
@@ -80,6 +83,29 @@ namespace ServeToMe.Tests
                 service.Stop();
                 Assert.Equal(false, Listener.Next(listener.Statuses)[StatusChangeKey.Running]);
                 Assert.Throws<WebException>(() => web.DownloadString(Root));
+            }
+        }
+
+        [Fact]
+        public void APostWithNoLengthIsDroppedAndSharingGoesOn()
+        {
+            using (var server = new ServerFixture())
+            {
+                IServerBroadcaster service = server.Connect(new Listener());
+                File.WriteAllText(Path.Combine(server.DataDirectory, "song.mp3"), "notes");
+                service.SetSetting(SharedFolders.SharedFolderPaths, JsonWriter.Serialize(new[] { server.DataDirectory }));
+                service.Start();
+
+                using (var client = new TcpClient("localhost", HTTPServer.Port))
+                {
+                    var stream = client.GetStream();
+                    byte[] request = Encoding.ASCII.GetBytes("POST / HTTP/1.1\r\nHost: localhost\r\n\r\n");
+                    stream.Write(request, 0, request.Length);
+                    Assert.StartsWith("HTTP/1.1 411", new StreamReader(stream).ReadLine());
+                }
+                Thread.Sleep(500);
+                Assert.Contains("A request failed: ", File.ReadAllText(service.LogFileLocation()));
+                Assert.Equal("notes", new WebClient().DownloadString(Root + "0/song.mp3"));
             }
         }
 
