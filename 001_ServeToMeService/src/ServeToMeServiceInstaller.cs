@@ -254,9 +254,9 @@ namespace ServeToMe_Service
             }
 
             // Try XP
-            NetFwTypeLib.INetFwMgr mgr = GetFirewallManager();
             try
             {
+                NetFwTypeLib.INetFwMgr mgr = GetFirewallManager();
                 // The older interface keys exceptions by path, so this must equal the path used at
                 // install.
                 mgr.LocalPolicy.CurrentProfile.AuthorizedApplications.Remove(applicationPath);
