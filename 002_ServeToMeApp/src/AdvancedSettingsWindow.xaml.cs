@@ -63,6 +63,8 @@ namespace ServeToMe_App
             // Closes whether or not the user confirmed.
             Close();
         }
+        // Holds the restart timer, so that it is not collected before it fires.
+        static System.Threading.Timer startTimer;
         /// <summary>
         /// Runs on a thread-pool thread, not the UI thread; context is unused.
         /// </summary>
@@ -93,7 +95,7 @@ namespace ServeToMe_App
             ServiceProxy.Instance.SetSetting(ServeToMe_Server.HTTPServer.ServerAddress, adapterAddressField.Text);
 
             // Fires once after 2000 ms on a thread-pool thread; Infinite turns off repeats.
-            new System.Threading.Timer(StartTimerFired, null, 2000, System.Threading.Timeout.Infinite);
+            startTimer = new System.Threading.Timer(StartTimerFired, null, 2000, System.Threading.Timeout.Infinite);
             Close();
         }
 

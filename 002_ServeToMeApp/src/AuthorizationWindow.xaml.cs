@@ -55,12 +55,12 @@ namespace ServeToMe_App
         }
 
         /// <summary>
-        /// Removes the placeholder on focus. This fires PasswordChanged with "", so focusing and
-        /// then submitting gives the hash of an empty password instead of null.
+        /// Removes the placeholder on focus until the user has typed. This fires PasswordChanged
+        /// with "", so focusing and then submitting gives the hash of an empty password, not null.
         /// </summary>
         private void passwordField_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
         {
-            passwordField.Password = "";
+            if (password == null) passwordField.Password = "";
             
         }
 

@@ -201,7 +201,7 @@ class ServiceProxy : IServerListenerCallback
 
 	public string CachedSetting(string key)
 	{
-		return serverValueCache.GetValueOrDefault(key);
+		lock (serverValueCache) return serverValueCache.GetValueOrDefault(key);
 	}
 
 	public Dictionary<StatusChangeKey, object> CachedStatus()
@@ -249,7 +249,7 @@ class ServiceProxy : IServerListenerCallback
 	public void ServerSettingChanged(Dictionary<SettingChangeKey, object> change, EventArgs args)
 	{
 		// Both entries are cast to string, so a setting of any other type would throw here.
-		serverValueCache[(string)change[SettingChangeKey.SettingKey]] = (string)change[SettingChangeKey.KeyValue];
+		lock (serverValueCache) serverValueCache[(string)change[SettingChangeKey.SettingKey]] = (string)change[SettingChangeKey.KeyValue];
 
 		App.PostOnUISyncContext(delegate(Object value)
 		{
