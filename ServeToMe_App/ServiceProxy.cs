@@ -84,7 +84,7 @@ class ServiceProxy : IServerListenerCallback
 			}
 
 			AsyncPerformServerBlock(service => ServerStreamsChanged(service.Streams(), null));
-			AsyncPerformServerBlock(service => ServerStatusChanged((Dictionary<StatusChangeKey, object>)service.ServerStatus(), null));
+			AsyncPerformServerBlock(service => ServerStatusChanged(service.ServerStatus(), null));
 
 			// The first-run folder defaults are written only when the service stores
 			// NeedUserLocations and it parses as true.
@@ -139,7 +139,7 @@ class ServiceProxy : IServerListenerCallback
 	{
 		Dispatcher.FromThread(serializationThread).BeginInvoke(DispatcherPriority.Normal, new Action(delegate()
 		{
-			ServerStatusChanged(SyncPerformServerBlock(service => (Dictionary<StatusChangeKey, object>)service.ServerStatus()), null);
+			ServerStatusChanged(SyncPerformServerBlock(service => service.ServerStatus()), null);
 		}));
 	}
 
